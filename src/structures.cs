@@ -120,6 +120,7 @@ namespace neoCSNet2003
         SPY_STATUS_BUS_SHORTED_PLUS = 0x00000800,
         SPY_STATUS_BUS_SHORTED_GND = 0x00001000,
         SPY_STATUS_CHECKSUM_ERROR = 0x00002000,    // Set if the message contained a bad checksum
+        SPY_STATUS_USE_J1850_CHECKSUM = 0x00002000,    // On a transmitted frame: AckBytes1 holds the frame's checksum. Only received frames report checksum errors, so the two share a bit
         SPY_STATUS_BAD_MESSAGE_BIT_TIME_ERROR = 0x00004000,    // Set if the message contained a bad bit time. If set, no additional data is available.
         SPY_STATUS_IFR_DATA = 0x00008000,    // Set if the message contains volt status data
         SPY_STATUS_HARDWARE_COMM_ERROR = 0x00010000,

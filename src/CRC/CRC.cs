@@ -85,9 +85,9 @@ namespace neoCSNet2003.CRC
         /// Returns id with P0 in bit 6 and P1 in bit 7; bits 6 and 7 of id must be clear, since
         /// they are ORed rather than replaced.
         /// </summary>
-        public static byte LinCalcParity(byte id)
+        public static byte LinCalcParity(uint id)
         {
-            byte temp = id;
+            byte temp = (byte)id;
 
             byte temp1 = (byte)(CRC.BIT(temp, 0) ^ CRC.BIT(temp, 1) ^
                 CRC.BIT(temp, 2) ^ CRC.BIT(temp, 4));
