@@ -409,6 +409,7 @@ namespace neoCSNet2003
                     icsNeoDll.icsneoSetBitRate(m_hObject, this.BaudRate, this.lNetworkID);
                     MessageBoxEx.Show(this, "端口打开成功");
                     CmdOpenFirstDevice.Text = "关闭设备";
+                    m_bPortOpen = true;
                     // The receive thread starts only after a successful open and from then on
                     // polls cmdReceive_Click.
                     this.ThreadRecv = new Thread(new ParameterizedThreadStart(funcRecv));
@@ -444,12 +445,13 @@ namespace neoCSNet2003
                         lblneoInfo.Text = "Unknown neoVI SN " + Convert.ToString(TGetPortInfo.SerialNumber);
                         break;
                 }
-
-                m_bPortOpen = true;
             }
             else
             {
                 int errorCnt = 0;
+                // Polling stops with the port, so a later open starts one receive thread again.
+                if (this.ThreadRecv != null)
+                    ThreadRecv.Abort();
                 lStatus = icsNeoDll.icsneoClosePort(m_hObject, ref errorCnt);
 
                 if (lStatus == 1)
@@ -539,7 +541,7 @@ namespace neoCSNet2003
             printStep(this.step);
             SendCmdByte = 0x34;
             string S_index = frame.Substring(0, 2);
-            byte allByteCNT = Convert.ToByte(frame.Substring(2, 2));
+            byte allByteCNT = Convert.ToByte(frame.Substring(2, 2), 16);
             byte index_number_of_address = 0;
             byte[] addrBuf = new byte[4];
             string str_addrBuf = string.Empty;
@@ -1019,11 +1021,14 @@ namespace neoCSNet2003
         void printStep(int step)
         {
             _log.Info(this.cmdDescrip[step]);
+            // The list and the label change on the window's thread, without waiting for it.
+            BeginInvoke((MethodInvoker)delegate {
             lstMessage.Items.Add(this.cmdDescrip[step]);
             // Scrolls so the newest item stays in view. Height / ItemHeight is the number of
             // visible rows, e.g. 352 / 12 = 29, so with 100 items TopIndex becomes 71.
             lstMessage.TopIndex = lstMessage.Items.Count - (lstMessage.Height / lstMessage.ItemHeight);
             lb_progress.Text = this.cmdDescrip[step];
+            });
         }
 
         void printFrame(int index)
@@ -1033,9 +1038,11 @@ namespace neoCSNet2003
             string result = string.Format("发送第{0}帧数据 一共{1}帧数据，进度{2}%", index, this.listSendData.Count,
                 (index * 100.0 / this.listSendData.Count).ToString("f2"));
             _log.Info(result);
+            BeginInvoke((MethodInvoker)delegate {
             lstMessage.Items.Add(result);
             lstMessage.TopIndex = lstMessage.Items.Count - (lstMessage.Height / lstMessage.ItemHeight);
             lb_progress.Text = result;
+            });
         }
 
         private string Send22()
@@ -1267,8 +1274,10 @@ namespace neoCSNet2003
                             result += icsNeoDll.ConvertToHex(Convert.ToString(TempMessageJ1850.Data8)).ToUpper() + " ";
                         }
 
-                        lstMessage.Items.Add(result);
+                        BeginInvoke(new Action<string>(line => {
+                        lstMessage.Items.Add(line);
                         lstMessage.TopIndex = lstMessage.Items.Count - (lstMessage.Height / lstMessage.ItemHeight);
+                        }), result);
 
                         // 0x7D is the LIN protected identifier of frame 0x3D (parity bits P0 = 1,
                         // P1 = 0), i.e. the slave response header that Send3d polls. Frames with
