@@ -1356,8 +1356,8 @@ namespace neoCSNet2003
         }
 
         /// <summary>
-        /// Runs until aborted in Form1_FormClosed. An exception from one poll is dropped so that
-        /// polling continues.
+        /// Runs until aborted when the port closes or in Form1_FormClosed. An exception from one
+        /// poll is dropped so that polling continues.
         /// </summary>
         private void funcRecv(object o)
         {
