@@ -94,7 +94,7 @@ namespace neoCSNet2003
         {
             lock (sync)
             {
-                if (handle != openHandle || handle == 0)
+                if (!IsOpen(handle))
                     return 0;
                 numberOfErrors = errors.Count;
                 openHandle = 0;
@@ -106,7 +106,7 @@ namespace neoCSNet2003
         {
             lock (sync)
             {
-                if (handle != openHandle || handle == 0)
+                if (!IsOpen(handle))
                     return 0;
                 bitRate = rate;
                 return 1;
@@ -121,7 +121,7 @@ namespace neoCSNet2003
         {
             lock (sync)
             {
-                if (handle != openHandle || handle == 0)
+                if (!IsOpen(handle))
                     return 0;
                 if (networkID != LinNetwork)
                 {
@@ -152,6 +152,11 @@ namespace neoCSNet2003
             }
         }
 
+        static bool IsOpen(int handle)
+        {
+            return handle != 0 && handle == openHandle;
+        }
+
         static void Receive(icsSpyMessage message)
         {
             message.TimeStamp = clock.Elapsed.TotalSeconds;
@@ -164,7 +169,7 @@ namespace neoCSNet2003
         {
             lock (sync)
             {
-                if (handle != openHandle || handle == 0)
+                if (!IsOpen(handle))
                     return 0;
                 numberOfMessages = 0;
                 fixed (icsSpyMessage* first = &messages)
@@ -179,7 +184,7 @@ namespace neoCSNet2003
 
         public static int icsneoGetTimeStampForMsg(int handle, ref icsSpyMessage message, ref double timeStamp)
         {
-            if (handle != openHandle || handle == 0)
+            if (!IsOpen(handle))
                 return 0;
             timeStamp = message.TimeStamp;
             return 1;
@@ -191,13 +196,9 @@ namespace neoCSNet2003
             lock (sync)
             {
                 Stopwatch waited = Stopwatch.StartNew();
-                while (handle == openHandle && handle != 0 && received.Count == 0)
-                {
-                    long left = timeOutMs - waited.ElapsedMilliseconds;
-                    if (left <= 0 || !Monitor.Wait(sync, (int)left))
-                        return 0;
-                }
-                return received.Count > 0 && handle == openHandle ? 1 : 0;
+                while (IsOpen(handle) && received.Count == 0 && waited.ElapsedMilliseconds < timeOutMs)
+                    Monitor.Wait(sync, (int)Math.Max(1, timeOutMs - waited.ElapsedMilliseconds));
+                return IsOpen(handle) && received.Count > 0 ? 1 : 0;
             }
         }
 
@@ -206,7 +207,7 @@ namespace neoCSNet2003
         {
             lock (sync)
             {
-                if (handle != openHandle || handle == 0)
+                if (!IsOpen(handle))
                     return 0;
                 numberOfErrors = 0;
                 unsafe
