@@ -128,7 +128,7 @@ namespace neoCSNet2003.CRC
             byte i;
             uint poly = 0x7FADEBFC;
             byte[] k = new byte[4];
-            UInt32 sn = (UInt32)((UInt32)(seed[0] << 24) + (UInt32)(seed[0] << 16) + (UInt32)(seed[0] << 8) + (UInt32)seed[0]);
+            UInt32 sn = (UInt32)((UInt32)(seed[0] << 24) + (UInt32)(seed[1] << 16) + (UInt32)(seed[2] << 8) + (UInt32)seed[3]);
 
             for (i = 0; i < 35; i++)
             {

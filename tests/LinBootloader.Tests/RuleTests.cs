@@ -36,6 +36,8 @@ namespace neoCSNet2003.Tests
             byte[] key = new byte[4];
             LinCrc.uds_calc_key(new byte[] { 0xA5, 0xA5, 0xA5, 0xA5 }, ref key);
             Assert.Equal(new byte[] { 0x1C, 0x8C, 0x78, 0xBC }, key);
+            LinCrc.uds_calc_key(new byte[] { 0x12, 0x34, 0x56, 0x78 }, ref key);
+            Assert.Equal(new byte[] { 0xED, 0x13, 0xE4, 0xA0 }, key);
         }
 
         [Fact]
