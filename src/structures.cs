@@ -142,11 +142,7 @@ namespace neoCSNet2003
 
     public enum eDATA_STATUS_BITFIELD_2 : int
     {
-        /// <summary>
-        /// This value is zero, so testing it with a bitwise AND is always false; compare the whole
-        /// field instead.
-        /// </summary>
-        SPY_STATUS2_HAS_VALUE = 0x00000000,     // message has a value that can be extracted from the byte field
+        SPY_STATUS2_HAS_VALUE = 0x00000001,     // message has a value that can be extracted from the byte field
         SPY_STATUS2_VALUE_IS_BOOLEAN = 0x00000002,    // message value is boolean type
         SPY_STATUS2_HIGH_VOLTAGE = 0x00000004,    // message contains 200V data (neoVI FIRE Only)
         SPY_STATUS2_LONG_MESSAGE = 0x00000008,    // This message contains more than 8 bytes, check the i_extra16[0] to see the number of bytes written in this message frame, the actual data will be stored in in consecutive messages.
@@ -374,10 +370,11 @@ namespace neoCSNet2003
         public ushort fs_wait; // in ms, the time between a consecutive frame and a flow control response.
         // If 0 then the previously requested block size will be used.
 
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4096)]
         public byte[] data;
 
         public uint num_bytes; // length of the data to be transmitted
-        public ushort flags; // reserved1 = 1 (pad message frame to 8 bytes), reserved2 = 1 (frame padding is on)
+        public uint flags; // reserved1 = 1 (pad message frame to 8 bytes), reserved2 = 1 (frame padding is on)
         // Enhanced Message support bit (Used when sending large messages): 22=4 bit network id (ndi[2])
         // 23=Store Return PIC Timestamp
         // 24=Enable Timeout 
