@@ -545,8 +545,8 @@ namespace neoCSNet2003
             byte index_number_of_address = 0;
             byte[] addrBuf = new byte[4];
             string str_addrBuf = string.Empty;
-            // Bytes 5–7 of the first frame are addrBuf[0..2]. How the record's address lands in
-            // them depends on the record type set below; addrBuf[3] is never sent.
+            // Bytes 5–7 of the first frame are addrBuf[0..2]: the low three bytes of the record's
+            // address, most significant first. addrBuf[3] is never sent.
             switch (S_index)
             {
                 case "S1":
@@ -559,18 +559,16 @@ namespace neoCSNet2003
                 case "S2":
                     index_number_of_address = 3;
                     str_addrBuf = frame.Substring(4, 6);
-                    addrBuf[0] = (byte)(0x00);
-                    addrBuf[1] = Convert.ToByte(ConvertFromHex(str_addrBuf.Substring(0, 2)));
-                    addrBuf[2] = Convert.ToByte(ConvertFromHex(str_addrBuf.Substring(2, 2)));
-                    addrBuf[3] = Convert.ToByte(ConvertFromHex(str_addrBuf.Substring(4, 2)));
+                    addrBuf[0] = Convert.ToByte(ConvertFromHex(str_addrBuf.Substring(0, 2)));
+                    addrBuf[1] = Convert.ToByte(ConvertFromHex(str_addrBuf.Substring(2, 2)));
+                    addrBuf[2] = Convert.ToByte(ConvertFromHex(str_addrBuf.Substring(4, 2)));
                     break;
                 case "S3":
                     index_number_of_address = 4;
                     str_addrBuf = frame.Substring(4, 8);
-                    addrBuf[0] = Convert.ToByte(ConvertFromHex(str_addrBuf.Substring(0, 2)));
-                    addrBuf[1] = Convert.ToByte(ConvertFromHex(str_addrBuf.Substring(2, 2)));
-                    addrBuf[2] = Convert.ToByte(ConvertFromHex(str_addrBuf.Substring(4, 2)));
-                    addrBuf[3] = Convert.ToByte(ConvertFromHex(str_addrBuf.Substring(6, 2)));
+                    addrBuf[0] = Convert.ToByte(ConvertFromHex(str_addrBuf.Substring(2, 2)));
+                    addrBuf[1] = Convert.ToByte(ConvertFromHex(str_addrBuf.Substring(4, 2)));
+                    addrBuf[2] = Convert.ToByte(ConvertFromHex(str_addrBuf.Substring(6, 2)));
                     break;
             }
             byte length = (byte)(allByteCNT - index_number_of_address + 1);

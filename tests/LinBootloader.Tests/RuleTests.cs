@@ -67,8 +67,14 @@ namespace neoCSNet2003.Tests
             {
                 long log = Ui.LogLength();
                 Ui.Call(ui.Form, "Send34", JobTests.Count1F);
-                Assert.Equal(new[] { "TX 16 10 08 34 00 00 10 10 7D ", "TX 16 21 00 00 1D FF FF FF AB " },
-                    Ui.LogSince(log).Where(l => l.StartsWith("TX 16")));
+                Ui.Call(ui.Form, "Send34", JobTests.ThreeByteAddress);
+                Ui.Call(ui.Form, "Send34", JobTests.FourByteAddress);
+                Assert.Equal(new[]
+                {
+                    "TX 16 10 08 34 00 00 10 10 7D ", "TX 16 21 00 00 1D FF FF FF AB ",
+                    "TX 16 10 08 34 00 01 20 00 7C ", "TX 16 21 00 00 0B FF FF FF BD ",
+                    "TX 16 10 08 34 00 01 20 00 7C ", "TX 16 21 00 00 04 FF FF FF C4 ",
+                }, Ui.LogSince(log).Where(l => l.StartsWith("TX 16")));
             }
         }
 
