@@ -1383,8 +1383,9 @@ namespace neoCSNet2003
             if (openFileDialog.ShowDialog() == DialogResult.OK)
             {
                 filePath = openFileDialog.FileName;
-                // Parsing runs on its own thread, so listSendData may still be filling after the
-                // dialog returns.
+                // The new file's records replace the earlier ones. Parsing runs on its own thread,
+                // so listSendData may still be filling after the dialog returns.
+                listSendData.Clear();
                 Thread ts = new Thread(new ParameterizedThreadStart(parserFile));
                 ts.Start(filePath);
             }
@@ -1397,6 +1398,7 @@ namespace neoCSNet2003
             string textPath = (string)o;
             System.IO.StreamReader sr = new System.IO.StreamReader(textPath, Encoding.Default);
             String strAll = sr.ReadToEnd();
+            sr.Close();
             // A file under 10 characters is treated as empty.
             if (strAll.Length < 10)
             {
@@ -1404,15 +1406,13 @@ namespace neoCSNet2003
             }
             else
             {
-                // Lines are split on CR LF only. Each line must have at least two characters for
-                // the type check below.
+                // Lines are split on CR LF only.
                 string[] dataStr = strAll.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (string str in dataStr)
                 {
                     // Only S1, S2 and S3 data records are kept; S0 headers and S7 to S9
-                    // terminators are dropped. Records are appended and nothing here clears
-                    // listSendData, so picking another file adds to the earlier records.
-                    if (str.Substring(0, 2).Equals("S1") || str.Substring(0, 2).Equals("S2") || str.Substring(0, 2).Equals("S3"))
+                    // terminators are dropped.
+                    if (str.StartsWith("S1") || str.StartsWith("S2") || str.StartsWith("S3"))
                         listSendData.Add(str);
                 }
             }

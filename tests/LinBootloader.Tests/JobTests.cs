@@ -60,6 +60,11 @@ namespace neoCSNet2003.Tests
                 ui.Until(() => records.Count == 3);
                 Assert.Equal(new[] { Long, ThreeByteAddress, FourByteAddress }, records);
 
+                ui.FileToPick = Ui.Records(Short);
+                ui.Form.btnFileBrowser.PerformClick();
+                ui.Until(() => records.Count == 1);
+                Assert.Equal(new[] { Short }, records);
+
                 ui.FileToPick = Ui.Records("S9031");
                 ui.Form.btnFileBrowser.PerformClick();
                 ui.Until(() => ui.Boxes.Contains("Empty file!"));
