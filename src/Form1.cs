@@ -928,8 +928,15 @@ namespace neoCSNet2003
                         SendCmd(step);
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    // Past the last step the lookups above fail and the run ends by itself. Any
+                    // other failure, such as no file loaded, ends the run and is shown.
+                    if (step < SendCmdList.Count && !(ex is ThreadAbortException))
+                    {
+                        uploaderState = false;
+                        MessageBoxEx.Show(ex.Message);
+                    }
                 }
 
                 Thread.Sleep(pollDelayTime);
