@@ -495,27 +495,27 @@ namespace neoCSNet2003
             TempMessageJ1850.Header1 = CRC.CRC.LinCalcParity(0x3Du);
             TempMessageJ1850.NumberBytesData = 0;
 
-            byte[] bmxBuff = new byte[8];
-            bmxBuff[0] = 0xff;
-            bmxBuff[1] = 0xff;
-            bmxBuff[2] = 0xff;
-            bmxBuff[3] = 0xff;
-            bmxBuff[4] = 0xff;
-            bmxBuff[5] = 0xff;
-            bmxBuff[6] = 0xff;
-            bmxBuff[7] = 0xff;
+            byte[] frameData = new byte[8];
+            frameData[0] = 0xff;
+            frameData[1] = 0xff;
+            frameData[2] = 0xff;
+            frameData[3] = 0xff;
+            frameData[4] = 0xff;
+            frameData[5] = 0xff;
+            frameData[6] = 0xff;
+            frameData[7] = 0xff;
 
-            TempMessageJ1850.Data1 = bmxBuff[0];
-            TempMessageJ1850.Data2 = bmxBuff[1];
-            TempMessageJ1850.Data3 = bmxBuff[2];
-            TempMessageJ1850.Data4 = bmxBuff[3];
-            TempMessageJ1850.Data5 = bmxBuff[4];
-            TempMessageJ1850.Data6 = bmxBuff[5];
-            TempMessageJ1850.Data7 = bmxBuff[6];
-            TempMessageJ1850.Data8 = bmxBuff[7];
+            TempMessageJ1850.Data1 = frameData[0];
+            TempMessageJ1850.Data2 = frameData[1];
+            TempMessageJ1850.Data3 = frameData[2];
+            TempMessageJ1850.Data4 = frameData[3];
+            TempMessageJ1850.Data5 = frameData[4];
+            TempMessageJ1850.Data6 = frameData[5];
+            TempMessageJ1850.Data7 = frameData[6];
+            TempMessageJ1850.Data8 = frameData[7];
             // The enhanced checksum is computed over the protected identifier as well as the data
             // bytes.
-            TempMessageJ1850.AckBytes1 = CRC.CRC.EnhancedLinCalcChecksum(bmxBuff, CRC.CRC.LinCalcParity(0x3Du));
+            TempMessageJ1850.AckBytes1 = CRC.CRC.EnhancedLinCalcChecksum(frameData, CRC.CRC.LinCalcParity(0x3Du));
 
             TempMessageJ1850.StatusBitField = (uint)eDATA_STATUS_BITFIELD_1.SPY_STATUS_USE_J1850_CHECKSUM;
             TempMessageJ1850.StatusBitField2 = 0;
@@ -967,41 +967,41 @@ namespace neoCSNet2003
             TempMessageJ1850.Header1 = 0x3C;
             TempMessageJ1850.NumberBytesData = 9;
 
-            byte[] bmxBuff = new byte[8];
+            byte[] frameData = new byte[8];
 
-            bmxBuff[0] = this.NodeID;
+            frameData[0] = this.NodeID;
 
             int len = SendCmd.Length;
-            bmxBuff[1] =(byte)len;
+            frameData[1] =(byte)len;
             //信息位
             int i = 0;
             for (; i < len; i++)
-                bmxBuff[2 + i] = SendCmd[i];
+                frameData[2 + i] = SendCmd[i];
             //如果发送key，把key之前发的seed拼上
             if (this.cmdDescrip[step] == "对 Slave发送key")
             {
                 // On key steps, the four bytes from uds_calc_key follow the 27 02 entry, e.g. 06
                 // 27 02 k0 k1 k2 k3, which fills bytes 2–7 exactly.
                 len += 4;
-                bmxBuff[1] = (byte)len;
+                frameData[1] = (byte)len;
                 for (i = 0; i < 4; i++)
-                    bmxBuff[2 + SendCmd.Length + i] = this.Seed[i];
+                    frameData[2 + SendCmd.Length + i] = this.Seed[i];
             }
 
             //选其他算法如BSD自动加空闲位算法补满8位为FF
             for (i = 2 + len; i < 8; i++)
-                bmxBuff[i] = 0xFF;
+                frameData[i] = 0xFF;
 
-            TempMessageJ1850.Data1 = (byte)bmxBuff[0];
-            TempMessageJ1850.Data2 = (byte)bmxBuff[1];
-            TempMessageJ1850.Data3 = (byte)bmxBuff[2];
-            TempMessageJ1850.Data4 = (byte)bmxBuff[3];
-            TempMessageJ1850.Data5 = (byte)bmxBuff[4];
-            TempMessageJ1850.Data6 = (byte)bmxBuff[5];
-            TempMessageJ1850.Data7 = (byte)bmxBuff[6];
-            TempMessageJ1850.Data8 = (byte)bmxBuff[7];
+            TempMessageJ1850.Data1 = (byte)frameData[0];
+            TempMessageJ1850.Data2 = (byte)frameData[1];
+            TempMessageJ1850.Data3 = (byte)frameData[2];
+            TempMessageJ1850.Data4 = (byte)frameData[3];
+            TempMessageJ1850.Data5 = (byte)frameData[4];
+            TempMessageJ1850.Data6 = (byte)frameData[5];
+            TempMessageJ1850.Data7 = (byte)frameData[6];
+            TempMessageJ1850.Data8 = (byte)frameData[7];
             //同样计算也要加PID
-            TempMessageJ1850.AckBytes1 = CRC.CRC.LinCalcChecksum(bmxBuff);
+            TempMessageJ1850.AckBytes1 = CRC.CRC.LinCalcChecksum(frameData);
 
             TempMessageJ1850.StatusBitField = (uint)eDATA_STATUS_BITFIELD_1.SPY_STATUS_USE_J1850_CHECKSUM;
             TempMessageJ1850.StatusBitField2 = 0;
@@ -1012,7 +1012,7 @@ namespace neoCSNet2003
             lStatus = icsNeoDll.icsneoTxMessages(m_hObject, ref TxCANMessage, Convert.ToInt32(lNetworkID), 1);
 
             printStep(step);
-            _log.Info("TX " + this.ByteArrToHexStr(bmxBuff));
+            _log.Info("TX " + this.ByteArrToHexStr(frameData));
 
             // Gives the slave delayTime3d to prepare its answer before the 0x3D header asks for
             // it.
@@ -1066,26 +1066,26 @@ namespace neoCSNet2003
             TempMessageJ1850.Header1 = 0x3C;
             TempMessageJ1850.NumberBytesData = 9;
 
-            byte[] bmxBuff = new byte[8];
+            byte[] frameData = new byte[8];
 
-            bmxBuff[0] = this.NodeID;
-            bmxBuff[1] = 0x03;
-            bmxBuff[2] = this.NodeID;
-            bmxBuff[3] = 0x01;
-            bmxBuff[4] = (byte)0xC1;
-            bmxBuff[5] = (byte)(0xFF);
-            bmxBuff[6] = (byte)(0xFF);
-            bmxBuff[7] = (byte)(0xFF);
+            frameData[0] = this.NodeID;
+            frameData[1] = 0x03;
+            frameData[2] = this.NodeID;
+            frameData[3] = 0x01;
+            frameData[4] = (byte)0xC1;
+            frameData[5] = (byte)(0xFF);
+            frameData[6] = (byte)(0xFF);
+            frameData[7] = (byte)(0xFF);
 
-            TempMessageJ1850.Data1 = (byte)bmxBuff[0];
-            TempMessageJ1850.Data2 = (byte)bmxBuff[1];
-            TempMessageJ1850.Data3 = (byte)bmxBuff[2];
-            TempMessageJ1850.Data4 = (byte)bmxBuff[3];
-            TempMessageJ1850.Data5 = (byte)bmxBuff[4];
-            TempMessageJ1850.Data6 = (byte)bmxBuff[5];
-            TempMessageJ1850.Data7 = (byte)bmxBuff[6];
-            TempMessageJ1850.Data8 = (byte)bmxBuff[7];
-            TempMessageJ1850.AckBytes1 = CRC.CRC.LinCalcChecksum(bmxBuff);
+            TempMessageJ1850.Data1 = (byte)frameData[0];
+            TempMessageJ1850.Data2 = (byte)frameData[1];
+            TempMessageJ1850.Data3 = (byte)frameData[2];
+            TempMessageJ1850.Data4 = (byte)frameData[3];
+            TempMessageJ1850.Data5 = (byte)frameData[4];
+            TempMessageJ1850.Data6 = (byte)frameData[5];
+            TempMessageJ1850.Data7 = (byte)frameData[6];
+            TempMessageJ1850.Data8 = (byte)frameData[7];
+            TempMessageJ1850.AckBytes1 = CRC.CRC.LinCalcChecksum(frameData);
 
             TempMessageJ1850.StatusBitField = (uint)eDATA_STATUS_BITFIELD_1.SPY_STATUS_USE_J1850_CHECKSUM;
             TempMessageJ1850.StatusBitField2 = 0;
@@ -1096,7 +1096,7 @@ namespace neoCSNet2003
             int setStatus = icsNeoDll.icsneoSetBitRate(m_hObject, this.BaudRate, this.lNetworkID);
 
             lStatus = icsNeoDll.icsneoTxMessages(m_hObject, ref TxCANMessage, Convert.ToInt32(lNetworkID), 1);
-            _log.Info("TX " + this.ByteArrToHexStr(bmxBuff));
+            _log.Info("TX " + this.ByteArrToHexStr(frameData));
             // Waits a full second before polling, longer than the delayTime3d used by the other
             // senders.
             Thread.Sleep(1000);
@@ -1122,25 +1122,25 @@ namespace neoCSNet2003
             TempMessageJ1850.Header1 = CRC.CRC.LinCalcParity(0x27u);
             TempMessageJ1850.NumberBytesData = 0;
 
-            byte[] bmxBuff = new byte[8];
-            bmxBuff[0] = 0xff;
-            bmxBuff[1] = 0xff;
-            bmxBuff[2] = 0xff;
-            bmxBuff[3] = 0xff;
-            bmxBuff[4] = 0xff;
-            bmxBuff[5] = 0xff;
-            bmxBuff[6] = 0xff;
-            bmxBuff[7] = 0xff;
+            byte[] frameData = new byte[8];
+            frameData[0] = 0xff;
+            frameData[1] = 0xff;
+            frameData[2] = 0xff;
+            frameData[3] = 0xff;
+            frameData[4] = 0xff;
+            frameData[5] = 0xff;
+            frameData[6] = 0xff;
+            frameData[7] = 0xff;
 
-            TempMessageJ1850.Data1 = (byte)bmxBuff[0];
-            TempMessageJ1850.Data2 = (byte)bmxBuff[1];
-            TempMessageJ1850.Data3 = (byte)bmxBuff[2];
-            TempMessageJ1850.Data4 = (byte)bmxBuff[3];
-            TempMessageJ1850.Data5 = (byte)bmxBuff[4];
-            TempMessageJ1850.Data6 = (byte)bmxBuff[5];
-            TempMessageJ1850.Data7 = (byte)bmxBuff[6];
-            TempMessageJ1850.Data8 = (byte)bmxBuff[7];
-            TempMessageJ1850.AckBytes1 = CRC.CRC.EnhancedLinCalcChecksum(bmxBuff, CRC.CRC.LinCalcParity(0x27u));
+            TempMessageJ1850.Data1 = (byte)frameData[0];
+            TempMessageJ1850.Data2 = (byte)frameData[1];
+            TempMessageJ1850.Data3 = (byte)frameData[2];
+            TempMessageJ1850.Data4 = (byte)frameData[3];
+            TempMessageJ1850.Data5 = (byte)frameData[4];
+            TempMessageJ1850.Data6 = (byte)frameData[5];
+            TempMessageJ1850.Data7 = (byte)frameData[6];
+            TempMessageJ1850.Data8 = (byte)frameData[7];
+            TempMessageJ1850.AckBytes1 = CRC.CRC.EnhancedLinCalcChecksum(frameData, CRC.CRC.LinCalcParity(0x27u));
 
             TempMessageJ1850.StatusBitField = (uint)eDATA_STATUS_BITFIELD_1.SPY_STATUS_USE_J1850_CHECKSUM;
             TempMessageJ1850.StatusBitField2 = 0;
@@ -1151,17 +1151,17 @@ namespace neoCSNet2003
             int setStatus = icsNeoDll.icsneoSetBitRate(m_hObject, this.BaudRate, this.lNetworkID);
 
             lStatus = icsNeoDll.icsneoTxMessages(m_hObject, ref TxCANMessage, Convert.ToInt32(lNetworkID), 1);
-            _log.Info("TX " + this.ByteArrToHexStr(bmxBuff));
+            _log.Info("TX " + this.ByteArrToHexStr(frameData));
             return "";
         }
 
         private void cmdWaitForMessageWithTimeOut_Click(System.Object sender, System.EventArgs e)
         {
             int lStatus;
-            uint bmxTimeOut = 5000;
+            uint timeOut = 5000;
 
             Application.DoEvents();
-            lStatus = icsNeoDll.icsneoWaitForRxMessagesWithTimeOut(m_hObject, bmxTimeOut);
+            lStatus = icsNeoDll.icsneoWaitForRxMessagesWithTimeOut(m_hObject, timeOut);
             if (lStatus == 1)
             {
                 this.cmdReceive_Click();
@@ -1301,9 +1301,9 @@ namespace neoCSNet2003
                                     // Data3 to Data6 are taken as the seed. What lands in
                                     // this.Seed is the output of uds_calc_key, which SendCmd
                                     // appends unchanged to the next 27 02 request.
-                                    byte[] bmxSeed = { TempMessageJ1850.Data3 , TempMessageJ1850.Data4,
+                                    byte[] seedBytes = { TempMessageJ1850.Data3 , TempMessageJ1850.Data4,
                                                 TempMessageJ1850.Data5 , TempMessageJ1850.Data6};
-                                    CRC.CRC.uds_calc_key(bmxSeed, ref this.Seed);
+                                    CRC.CRC.uds_calc_key(seedBytes, ref this.Seed);
                                 }
 
 
