@@ -552,7 +552,7 @@ namespace neoCSNet2003
                 case "S1":
                     index_number_of_address = 2;
                     str_addrBuf = frame.Substring(4, 4);
-                    addrBuf[0] = (byte)(0x00);
+                    addrBuf[0] = 0x00;
                     addrBuf[1] = Convert.ToByte(ConvertFromHex(str_addrBuf.Substring(0, 2)));
                     addrBuf[2] = Convert.ToByte(ConvertFromHex(str_addrBuf.Substring(2, 2)));
                     break;
@@ -591,25 +591,25 @@ namespace neoCSNet2003
             TempMessageJ1850.Header1 = 0x3C;
             TempMessageJ1850.NumberBytesData = 9;
 
-            byteBuffing_1[0] = (byte)this.NodeID;
-            byteBuffing_1[1] = (byte)0x10;
-            byteBuffing_1[2] = (byte)0x08;
-            byteBuffing_1[3] = (byte)0x34;
-            byteBuffing_1[4] = (byte)(0x00);
+            byteBuffing_1[0] = this.NodeID;
+            byteBuffing_1[1] = 0x10;
+            byteBuffing_1[2] = 0x08;
+            byteBuffing_1[3] = 0x34;
+            byteBuffing_1[4] = 0x00;
             //第6,7,8个字节，已转换成16进制的字符串表示一个real address
             for (int i = 0; i < 3; i++)
                 byteBuffing_1[5 + i] = addrBuf[i];
             byteBuffing_1[8] = CRC.CRC.LinCalcChecksum(byteBuffing_1);
 
-            TempMessageJ1850.Data1 = (byte)byteBuffing_1[0];
-            TempMessageJ1850.Data2 = (byte)byteBuffing_1[1];
-            TempMessageJ1850.Data3 = (byte)byteBuffing_1[2];
-            TempMessageJ1850.Data4 = (byte)byteBuffing_1[3];
-            TempMessageJ1850.Data5 = (byte)byteBuffing_1[4];
-            TempMessageJ1850.Data6 = (byte)byteBuffing_1[5];
-            TempMessageJ1850.Data7 = (byte)byteBuffing_1[6];
-            TempMessageJ1850.Data8 = (byte)byteBuffing_1[7];
-            TempMessageJ1850.AckBytes1 = (byte)byteBuffing_1[8];
+            TempMessageJ1850.Data1 = byteBuffing_1[0];
+            TempMessageJ1850.Data2 = byteBuffing_1[1];
+            TempMessageJ1850.Data3 = byteBuffing_1[2];
+            TempMessageJ1850.Data4 = byteBuffing_1[3];
+            TempMessageJ1850.Data5 = byteBuffing_1[4];
+            TempMessageJ1850.Data6 = byteBuffing_1[5];
+            TempMessageJ1850.Data7 = byteBuffing_1[6];
+            TempMessageJ1850.Data8 = byteBuffing_1[7];
+            TempMessageJ1850.AckBytes1 = byteBuffing_1[8];
             TempMessageJ1850.StatusBitField = (uint)eDATA_STATUS_BITFIELD_1.SPY_STATUS_USE_J1850_CHECKSUM;
             TempMessageJ1850.StatusBitField2 = 0;
             TempMessageJ1850.NumberBytesHeader = 1;
@@ -623,25 +623,25 @@ namespace neoCSNet2003
             Thread.Sleep(delayTime);
 
             //读取13个字节=1 (PID)+3 (Entry address)+1 (Length of Entry data) + 8 (Firmware ID）
-            byteBuffing_2[0] = (byte)this.NodeID;
-            byteBuffing_2[1] = (byte)0x21;
+            byteBuffing_2[0] = this.NodeID;
+            byteBuffing_2[1] = 0x21;
             byteBuffing_2[2] = 0x00;
             byteBuffing_2[3] = 0x00;
-            byteBuffing_2[4] = (byte)readFLash;
+            byteBuffing_2[4] = readFLash;
             byteBuffing_2[5] = 0xFF;
             byteBuffing_2[6] = 0xFF;
             byteBuffing_2[7] = 0xFF;
             byteBuffing_2[8] = CRC.CRC.LinCalcChecksum(byteBuffing_2);
 
-            TempMessageJ1850.Data1 = (byte)byteBuffing_2[0];
-            TempMessageJ1850.Data2 = (byte)byteBuffing_2[1];
-            TempMessageJ1850.Data3 = (byte)byteBuffing_2[2];
-            TempMessageJ1850.Data4 = (byte)byteBuffing_2[3];
-            TempMessageJ1850.Data5 = (byte)byteBuffing_2[4];
-            TempMessageJ1850.Data6 = (byte)byteBuffing_2[5];
-            TempMessageJ1850.Data7 = (byte)byteBuffing_2[6];
-            TempMessageJ1850.Data8 = (byte)byteBuffing_2[7];
-            TempMessageJ1850.AckBytes1 = (byte)byteBuffing_2[8];
+            TempMessageJ1850.Data1 = byteBuffing_2[0];
+            TempMessageJ1850.Data2 = byteBuffing_2[1];
+            TempMessageJ1850.Data3 = byteBuffing_2[2];
+            TempMessageJ1850.Data4 = byteBuffing_2[3];
+            TempMessageJ1850.Data5 = byteBuffing_2[4];
+            TempMessageJ1850.Data6 = byteBuffing_2[5];
+            TempMessageJ1850.Data7 = byteBuffing_2[6];
+            TempMessageJ1850.Data8 = byteBuffing_2[7];
+            TempMessageJ1850.AckBytes1 = byteBuffing_2[8];
             TempMessageJ1850.StatusBitField = (uint)eDATA_STATUS_BITFIELD_1.SPY_STATUS_USE_J1850_CHECKSUM;
             TempMessageJ1850.StatusBitField2 = 0;
             TempMessageJ1850.NumberBytesHeader = 1;
@@ -678,8 +678,8 @@ namespace neoCSNet2003
                 case "S1":
                     index_number_of_address = 2;
                     str_addrBuf = frame.Substring(4, 4);
-                    addrBuf[0] = (byte)(0x00);
-                    addrBuf[1] = (byte)(0x00);
+                    addrBuf[0] = 0x00;
+                    addrBuf[1] = 0x00;
                     addrBuf[2] = Convert.ToByte(ConvertFromHex(str_addrBuf.Substring(0, 2)));
                     addrBuf[3] = Convert.ToByte(ConvertFromHex(str_addrBuf.Substring(2, 2)));
                     startIndex = 8;
@@ -687,7 +687,7 @@ namespace neoCSNet2003
                 case "S2":
                     index_number_of_address = 3;
                     str_addrBuf = frame.Substring(4, 6);
-                    addrBuf[0] = (byte)(0x00);
+                    addrBuf[0] = 0x00;
                     addrBuf[1] = Convert.ToByte(ConvertFromHex(str_addrBuf.Substring(0, 2)));
                     addrBuf[2] = Convert.ToByte(ConvertFromHex(str_addrBuf.Substring(2, 2)));
                     addrBuf[3] = Convert.ToByte(ConvertFromHex(str_addrBuf.Substring(4, 2)));
@@ -730,7 +730,7 @@ namespace neoCSNet2003
                 // Single frame. A length of at most 6 means at most two data bytes, which together
                 // with the checksum fit the three slots in bytes 5–7. Unused slots are 0xFF.
                 byte[] byteBuffing_2 = new byte[9];
-                byteBuffing_2[0] = (byte)this.NodeID;
+                byteBuffing_2[0] = this.NodeID;
                 byteBuffing_2[1] = length;
                 byteBuffing_2[2] = SendCmdByte;
                 byteBuffing_2[3] = (byte)((this.frameIndex + 1) >> 8);
@@ -749,15 +749,15 @@ namespace neoCSNet2003
 
                 byteBuffing_2[8] = CRC.CRC.LinCalcChecksum(byteBuffing_2);
 
-                TempMessageJ1850.Data1 = (byte)byteBuffing_2[0];
-                TempMessageJ1850.Data2 = (byte)byteBuffing_2[1];
-                TempMessageJ1850.Data3 = (byte)byteBuffing_2[2];
-                TempMessageJ1850.Data4 = (byte)byteBuffing_2[3];
-                TempMessageJ1850.Data5 = (byte)byteBuffing_2[4];
-                TempMessageJ1850.Data6 = (byte)byteBuffing_2[5];
-                TempMessageJ1850.Data7 = (byte)byteBuffing_2[6];
-                TempMessageJ1850.Data8 = (byte)byteBuffing_2[7];
-                TempMessageJ1850.AckBytes1 = (byte)byteBuffing_2[8];
+                TempMessageJ1850.Data1 = byteBuffing_2[0];
+                TempMessageJ1850.Data2 = byteBuffing_2[1];
+                TempMessageJ1850.Data3 = byteBuffing_2[2];
+                TempMessageJ1850.Data4 = byteBuffing_2[3];
+                TempMessageJ1850.Data5 = byteBuffing_2[4];
+                TempMessageJ1850.Data6 = byteBuffing_2[5];
+                TempMessageJ1850.Data7 = byteBuffing_2[6];
+                TempMessageJ1850.Data8 = byteBuffing_2[7];
+                TempMessageJ1850.AckBytes1 = byteBuffing_2[8];
                 TempMessageJ1850.StatusBitField = (uint)eDATA_STATUS_BITFIELD_1.SPY_STATUS_USE_J1850_CHECKSUM;
                 TempMessageJ1850.StatusBitField2 = 0;
                 TempMessageJ1850.NumberBytesHeader = 1;
@@ -775,7 +775,7 @@ namespace neoCSNet2003
                 // overwrite bytes 1–8.
                 byte[] byteBuffing_2 = new byte[9];
 
-                byteBuffing_2[0] = (byte)this.NodeID;
+                byteBuffing_2[0] = this.NodeID;
                 // The first frame carries 5 of the counted bytes (0x36, the sequence number, two
                 // data bytes); the rest go six per consecutive frame. Example: length 20 leaves
                 // 15, giving 2 full frames plus 1 for the remaining 3, so 4 frames in all.
@@ -822,15 +822,15 @@ namespace neoCSNet2003
                         byteBuffing_2[8] = CRC.CRC.LinCalcChecksum(byteBuffing_2);
                     }
 
-                    TempMessageJ1850.Data1 = (byte)byteBuffing_2[0];
-                    TempMessageJ1850.Data2 = (byte)byteBuffing_2[1];
-                    TempMessageJ1850.Data3 = (byte)byteBuffing_2[2];
-                    TempMessageJ1850.Data4 = (byte)byteBuffing_2[3];
-                    TempMessageJ1850.Data5 = (byte)byteBuffing_2[4];
-                    TempMessageJ1850.Data6 = (byte)byteBuffing_2[5];
-                    TempMessageJ1850.Data7 = (byte)byteBuffing_2[6];
-                    TempMessageJ1850.Data8 = (byte)byteBuffing_2[7];
-                    TempMessageJ1850.AckBytes1 = (byte)byteBuffing_2[8];
+                    TempMessageJ1850.Data1 = byteBuffing_2[0];
+                    TempMessageJ1850.Data2 = byteBuffing_2[1];
+                    TempMessageJ1850.Data3 = byteBuffing_2[2];
+                    TempMessageJ1850.Data4 = byteBuffing_2[3];
+                    TempMessageJ1850.Data5 = byteBuffing_2[4];
+                    TempMessageJ1850.Data6 = byteBuffing_2[5];
+                    TempMessageJ1850.Data7 = byteBuffing_2[6];
+                    TempMessageJ1850.Data8 = byteBuffing_2[7];
+                    TempMessageJ1850.AckBytes1 = byteBuffing_2[8];
                     TempMessageJ1850.StatusBitField = (uint)eDATA_STATUS_BITFIELD_1.SPY_STATUS_USE_J1850_CHECKSUM;
                     TempMessageJ1850.StatusBitField2 = 0;
                     TempMessageJ1850.NumberBytesHeader = 1;
@@ -992,14 +992,14 @@ namespace neoCSNet2003
             for (i = 2 + len; i < 8; i++)
                 frameData[i] = 0xFF;
 
-            TempMessageJ1850.Data1 = (byte)frameData[0];
-            TempMessageJ1850.Data2 = (byte)frameData[1];
-            TempMessageJ1850.Data3 = (byte)frameData[2];
-            TempMessageJ1850.Data4 = (byte)frameData[3];
-            TempMessageJ1850.Data5 = (byte)frameData[4];
-            TempMessageJ1850.Data6 = (byte)frameData[5];
-            TempMessageJ1850.Data7 = (byte)frameData[6];
-            TempMessageJ1850.Data8 = (byte)frameData[7];
+            TempMessageJ1850.Data1 = frameData[0];
+            TempMessageJ1850.Data2 = frameData[1];
+            TempMessageJ1850.Data3 = frameData[2];
+            TempMessageJ1850.Data4 = frameData[3];
+            TempMessageJ1850.Data5 = frameData[4];
+            TempMessageJ1850.Data6 = frameData[5];
+            TempMessageJ1850.Data7 = frameData[6];
+            TempMessageJ1850.Data8 = frameData[7];
             //同样计算也要加PID
             TempMessageJ1850.AckBytes1 = CRC.CRC.LinCalcChecksum(frameData);
 
@@ -1072,19 +1072,19 @@ namespace neoCSNet2003
             frameData[1] = 0x03;
             frameData[2] = this.NodeID;
             frameData[3] = 0x01;
-            frameData[4] = (byte)0xC1;
-            frameData[5] = (byte)(0xFF);
-            frameData[6] = (byte)(0xFF);
-            frameData[7] = (byte)(0xFF);
+            frameData[4] = 0xC1;
+            frameData[5] = 0xFF;
+            frameData[6] = 0xFF;
+            frameData[7] = 0xFF;
 
-            TempMessageJ1850.Data1 = (byte)frameData[0];
-            TempMessageJ1850.Data2 = (byte)frameData[1];
-            TempMessageJ1850.Data3 = (byte)frameData[2];
-            TempMessageJ1850.Data4 = (byte)frameData[3];
-            TempMessageJ1850.Data5 = (byte)frameData[4];
-            TempMessageJ1850.Data6 = (byte)frameData[5];
-            TempMessageJ1850.Data7 = (byte)frameData[6];
-            TempMessageJ1850.Data8 = (byte)frameData[7];
+            TempMessageJ1850.Data1 = frameData[0];
+            TempMessageJ1850.Data2 = frameData[1];
+            TempMessageJ1850.Data3 = frameData[2];
+            TempMessageJ1850.Data4 = frameData[3];
+            TempMessageJ1850.Data5 = frameData[4];
+            TempMessageJ1850.Data6 = frameData[5];
+            TempMessageJ1850.Data7 = frameData[6];
+            TempMessageJ1850.Data8 = frameData[7];
             TempMessageJ1850.AckBytes1 = CRC.CRC.LinCalcChecksum(frameData);
 
             TempMessageJ1850.StatusBitField = (uint)eDATA_STATUS_BITFIELD_1.SPY_STATUS_USE_J1850_CHECKSUM;
@@ -1132,14 +1132,14 @@ namespace neoCSNet2003
             frameData[6] = 0xff;
             frameData[7] = 0xff;
 
-            TempMessageJ1850.Data1 = (byte)frameData[0];
-            TempMessageJ1850.Data2 = (byte)frameData[1];
-            TempMessageJ1850.Data3 = (byte)frameData[2];
-            TempMessageJ1850.Data4 = (byte)frameData[3];
-            TempMessageJ1850.Data5 = (byte)frameData[4];
-            TempMessageJ1850.Data6 = (byte)frameData[5];
-            TempMessageJ1850.Data7 = (byte)frameData[6];
-            TempMessageJ1850.Data8 = (byte)frameData[7];
+            TempMessageJ1850.Data1 = frameData[0];
+            TempMessageJ1850.Data2 = frameData[1];
+            TempMessageJ1850.Data3 = frameData[2];
+            TempMessageJ1850.Data4 = frameData[3];
+            TempMessageJ1850.Data5 = frameData[4];
+            TempMessageJ1850.Data6 = frameData[5];
+            TempMessageJ1850.Data7 = frameData[6];
+            TempMessageJ1850.Data8 = frameData[7];
             TempMessageJ1850.AckBytes1 = CRC.CRC.EnhancedLinCalcChecksum(frameData, CRC.CRC.LinCalcParity(0x27u));
 
             TempMessageJ1850.StatusBitField = (uint)eDATA_STATUS_BITFIELD_1.SPY_STATUS_USE_J1850_CHECKSUM;
