@@ -425,19 +425,19 @@ namespace neoCSNet2003
 
                 switch (TGetPortInfo.DeviceType)
                 {
-                    case 1:
+                    case (int)eHardwareTypes.NEODEVICE_BLUE:
                         lblneoInfo.Text = "neoVI Blue SN " + Convert.ToString(TGetPortInfo.SerialNumber);
                         break;
 
-                    case 4:
+                    case (int)eHardwareTypes.NEODEVICE_DW_VCAN:
                         lblneoInfo.Text = "Value CAN 2 SN " + Convert.ToString(TGetPortInfo.SerialNumber);
                         break;
 
-                    case 8:
+                    case (int)eHardwareTypes.NEODEVICE_FIRE:
                         lblneoInfo.Text = "neoVI FIRE SN " + Convert.ToString(TGetPortInfo.SerialNumber);
                         break;
 
-                    case 16:
+                    case (int)eHardwareTypes.NEODEVICE_VCAN3:
                         lblneoInfo.Text = "ValueCAN 3 SN " + Convert.ToString(TGetPortInfo.SerialNumber);
                         break;
 
