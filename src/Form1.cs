@@ -523,7 +523,7 @@ namespace neoCSNet2003
 
             icsNeoDll.ConvertJ1850toCAN(ref TxCANMessage, ref TempMessageJ1850);
 
-            int setStatus = icsNeoDll.icsneoSetBitRate(m_hObject, this.BaudRate, this.lNetworkID);
+            icsNeoDll.icsneoSetBitRate(m_hObject, this.BaudRate, this.lNetworkID);
 
             lStatus = icsNeoDll.icsneoTxMessages(m_hObject, ref TxCANMessage, Convert.ToInt32(lNetworkID), 1);
             _log.Info("TX 3D");
@@ -1008,7 +1008,7 @@ namespace neoCSNet2003
             TempMessageJ1850.NumberBytesHeader = 1;
 
             icsNeoDll.ConvertJ1850toCAN(ref TxCANMessage, ref TempMessageJ1850);
-            int setStatus = icsNeoDll.icsneoSetBitRate(m_hObject, this.BaudRate, this.lNetworkID);
+            icsNeoDll.icsneoSetBitRate(m_hObject, this.BaudRate, this.lNetworkID);
             lStatus = icsNeoDll.icsneoTxMessages(m_hObject, ref TxCANMessage, Convert.ToInt32(lNetworkID), 1);
 
             printStep(step);
@@ -1093,7 +1093,7 @@ namespace neoCSNet2003
 
             icsNeoDll.ConvertJ1850toCAN(ref TxCANMessage, ref TempMessageJ1850);
 
-            int setStatus = icsNeoDll.icsneoSetBitRate(m_hObject, this.BaudRate, this.lNetworkID);
+            icsNeoDll.icsneoSetBitRate(m_hObject, this.BaudRate, this.lNetworkID);
 
             lStatus = icsNeoDll.icsneoTxMessages(m_hObject, ref TxCANMessage, Convert.ToInt32(lNetworkID), 1);
             _log.Info("TX " + this.ByteArrToHexStr(frameData));
@@ -1148,7 +1148,7 @@ namespace neoCSNet2003
 
             icsNeoDll.ConvertJ1850toCAN(ref TxCANMessage, ref TempMessageJ1850);
 
-            int setStatus = icsNeoDll.icsneoSetBitRate(m_hObject, this.BaudRate, this.lNetworkID);
+            icsNeoDll.icsneoSetBitRate(m_hObject, this.BaudRate, this.lNetworkID);
 
             lStatus = icsNeoDll.icsneoTxMessages(m_hObject, ref TxCANMessage, Convert.ToInt32(lNetworkID), 1);
             _log.Info("TX " + this.ByteArrToHexStr(frameData));
