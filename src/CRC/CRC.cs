@@ -70,7 +70,7 @@ namespace neoCSNet2003.CRC
 
             for (byte i = 0; i < MAX_DATA; i++)
             {
-                sum = sum + (uint)data[i];
+                sum = sum + data[i];
 
                 if ((sum & 0xff00) != 0)
                     sum = (sum & 0x00ff) + 1;
@@ -101,7 +101,7 @@ namespace neoCSNet2003.CRC
 
             temp = (byte)(temp | temp1 | temp2);
 
-            return ((byte)temp);
+            return temp;
         }
 
         /// <summary>
@@ -115,8 +115,7 @@ namespace neoCSNet2003.CRC
             for (; i < len; i++)
                 cl = cl + data[i];
 
-            byte csum = (byte)((byte)255 - (byte)((byte)cl & (byte)0xff));
-            return csum;
+            return (byte)(255 - (cl & 0xff));
         }
 
         /// <summary>
@@ -128,7 +127,7 @@ namespace neoCSNet2003.CRC
             byte i;
             uint poly = 0x7FADEBFC;
             byte[] k = new byte[4];
-            UInt32 sn = (UInt32)((UInt32)(seed[0] << 24) + (UInt32)(seed[1] << 16) + (UInt32)(seed[2] << 8) + (UInt32)seed[3]);
+            UInt32 sn = (UInt32)(seed[0] << 24) + (UInt32)(seed[1] << 16) + (UInt32)(seed[2] << 8) + (UInt32)seed[3];
 
             for (i = 0; i < 35; i++)
             {
