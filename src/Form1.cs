@@ -571,7 +571,6 @@ namespace neoCSNet2003
                     addrBuf[2] = Convert.ToByte(ConvertFromHex(str_addrBuf.Substring(6, 2)));
                     break;
             }
-            byte length = (byte)(allByteCNT - index_number_of_address + 1);
             // Record count minus the address bytes, sent as the last counted byte of the second
             // frame.
             byte readFLash = (byte)(allByteCNT - index_number_of_address);
