@@ -61,7 +61,7 @@ namespace neoCSNet2003
         /// <summary>
         /// Holds the output of uds_calc_key, not the raw bytes received.
         /// </summary>
-        byte[] Seed = new byte[4];
+        byte[] Key = new byte[4];
         int BaudRate = 19200;
 
 
@@ -984,7 +984,7 @@ namespace neoCSNet2003
                 len += 4;
                 frameData[1] = (byte)len;
                 for (i = 0; i < 4; i++)
-                    frameData[2 + SendCmd.Length + i] = this.Seed[i];
+                    frameData[2 + SendCmd.Length + i] = this.Key[i];
             }
 
             //选其他算法如BSD自动加空闲位算法补满8位为FF
@@ -1298,11 +1298,11 @@ namespace neoCSNet2003
                                 if (this.cmdDescrip[step].Contains("seed"))
                                 {
                                     // Data3 to Data6 are taken as the seed. What lands in
-                                    // this.Seed is the output of uds_calc_key, which SendCmd
+                                    // this.Key is the output of uds_calc_key, which SendCmd
                                     // appends unchanged to the next 27 02 request.
-                                    byte[] seedBytes = { TempMessageJ1850.Data3 , TempMessageJ1850.Data4,
+                                    byte[] seed = { TempMessageJ1850.Data3 , TempMessageJ1850.Data4,
                                                 TempMessageJ1850.Data5 , TempMessageJ1850.Data6};
-                                    CRC.CRC.uds_calc_key(seedBytes, ref this.Seed);
+                                    CRC.CRC.uds_calc_key(seed, ref this.Key);
                                 }
 
 
